@@ -16,7 +16,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.Platform.Storage;
-using LorroNo.Launcher.LauncherService;
+using LorroNo.Launcher.Network;
 
 namespace LorroNo.Launcher.UI;
 
@@ -64,14 +64,14 @@ public sealed partial class MainWindow : Window
                 // Taux de la Bourse, puis carnet (Ogrines + kamas du compte),
                 // puis offres du compte, l'un après l'autre.
                 var bourseTask = Task.Run(() =>
-                    BourseService.ObtenirAsync().GetAwaiter().GetResult());
+                    LauncherService.ObtenirBourse());
                 var bourse = await bourseTask;
                 // Falls back to 2,000,000 kamas per Ogrine when the exchange returns no rate. The
                 // previews below use this rate, so it must be set before they are recalculated.
                 _tauxKamasParOgrine = bourse?.KamasParOgrine ?? 2_000_000L;
                 PieTauxBourse.Text = $"Convertit les kamas d'UN personnage en Ogrines pour tout le compte, au taux fixe de {_tauxKamasParOgrine:N0} kamas = 1 Ogrine.";
                 var carnetTask = Task.Run(() =>
-                    _bourseService.ObtenirCarnetAsync(cuentaActiva.Token).GetAwaiter().GetResult());
+                    LauncherService.ObtenirCarnet(cuentaActiva.Token));
                 var carnet = await carnetTask;
                 // The book and both balances are cached in fields because RenderCarnet and the
                 // preview recalculations at the end read them, not the local variables.
@@ -83,7 +83,7 @@ public sealed partial class MainWindow : Window
                 TextoBarreKamas.Text = Court(_kamasWebActuelles);
                 TextoBarreOgrines.Text = Court(_ogrinesActuelles);
                 var marcheTask = Task.Run(() =>
-                    _bourseService.ObtenirContenuMarcheAsync(cuentaActiva.Token).GetAwaiter().GetResult());
+                    LauncherService.ObtenirContenuMarche(cuentaActiva.Token));
                 var monMarche = await marcheTask;
                 RenderMesOffres(monMarche);
 
@@ -93,7 +93,7 @@ public sealed partial class MainWindow : Window
                 foreach (TeamAccount compte in _cuentas)
                 {
                     List<Character>? perso = await Task.Run(()
-                        => _service.GetPersonnagesAsync(compte.Token).GetAwaiter().GetResult());
+                        => LauncherService.GetCharacters(compte.Token));
                     foreach (Character p in perso)
                     {
                         personnages.Add(new PersonnageBourse
@@ -160,7 +160,7 @@ public sealed partial class MainWindow : Window
                 // Details are fetched one account at a time, so rows appear in the same order as
                 // the accounts list.
                 CompteDetail? detail = await Task.Run(()
-                    => _service.GetCompteDetailAsync(compte.Token).GetAwaiter().GetResult());
+                    => LauncherService.GetCompteDetail(compte.Token));
                 ListeComptes.Children.Add(LigneCompte(compte.Login, compte.Nickname,
                     detail, fr));
             }
@@ -178,7 +178,7 @@ public sealed partial class MainWindow : Window
                 // actions.
                 BotonChangerAvatar.IsEnabled = !_avatarEnMarche;
                 byte[]? avatarBytes = await Task.Run(() =>
-                    _service.GetAvatarAsync(active.Token).GetAwaiter().GetResult());
+                    LauncherService.GetAvatar(active.Token));
                 // Undecodable avatar bytes clear the image instead of letting the exception escape
                 // the page load.
                 try
@@ -189,7 +189,7 @@ public sealed partial class MainWindow : Window
                 catch { ImagenAvatarProfil.Source = null; }
 
                 List<LigneHistorique> history = await Task.Run(() =>
-                    _service.GetHistoriqueAsync(active.Token).GetAwaiter().GetResult());
+                    LauncherService.GetHistorique(active.Token));
                 // The old history is cleared only after the new one has arrived, so the list is
                 // never empty while the request is pending.
                 ListeHistorique.Children.Clear();

@@ -1,0 +1,160 @@
+using Avalonia.Headless.XUnit;
+using LorroNo.Launcher.UI;
+using static LorroNo.Launcher.Tests.Banc;
+
+namespace LorroNo.Launcher.Tests;
+
+/// <summary>Les sections de la fenêtre, par leurs propres gestionnaires, contre le bouchon du serveur.</summary>
+public class MainWindowTests
+{
+    [AvaloniaFact]
+    public async Task La_navigation_montre_une_section_a_la_fois()
+    {
+        await using Banc banc = await DemarrerAsync();
+        MainWindow fenetre = await OuvrirAsync();
+        Assert.True(fenetre.SeccionJugar.IsVisible);
+
+        await SectionAsync(fenetre, "Bourse", () => fenetre.SeccionBourse.IsVisible);
+        Assert.False(fenetre.SeccionJugar.IsVisible);
+        Assert.Equal("Ajoute un compte pour utiliser la Bourse.", fenetre.PieKamasDisponibles.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task Un_compte_ajoute_est_garde_et_les_refus_sont_dits()
+    {
+        await using Banc banc = await DemarrerAsync();
+        MainWindow fenetre = await OuvrirAsync("alice", "bob");
+        fenetre.ListaCuentas.SelectedIndex = 1;
+
+        Cliquer(fenetre.BotonAjouterCuenta);
+        Assert.Equal("Indique le nom de compte et le mot de passe.", await AvisAsync(fenetre));
+        fenetre.CampoLoginCuenta.Text = "alice";
+        fenetre.CampoMotDePasseCuenta.Text = "faux";
+        Cliquer(fenetre.BotonAjouterCuenta);
+        Assert.Equal("Nom de compte ou mot de passe incorrect.", await AvisAsync(fenetre));
+
+        // Relu au démarrage suivant, le compte choisi en actif.
+        MainWindow suivante = await OuvrirAsync();
+        Assert.Equal(["Alice (alice)", "Bob (bob)"], suivante.ListaCuentas.Items.Select(c => c!.ToString()));
+        Assert.Equal("bob", ((TeamAccount)suivante.ListaCuentas.SelectedItem!).Login);
+
+        await banc.ArreterServeurAsync();
+        fenetre.CampoLoginCuenta.Text = "alice";
+        fenetre.CampoMotDePasseCuenta.Text = "alice123";
+        Cliquer(fenetre.BotonAjouterCuenta);
+        Assert.Equal("Serveur injoignable : réessaie plus tard.", await AvisAsync(fenetre));
+    }
+
+    [AvaloniaFact]
+    public async Task La_bourse_echange_pose_une_offre_et_passe_un_ordre()
+    {
+        await using Banc banc = await DemarrerAsync();
+        MainWindow fenetre = await OuvrirAsync("alice", "bob");
+        await SectionAsync(fenetre, "Bourse", () => fenetre.ComboPersonajeBourse.ItemCount > 0);
+        Assert.Equal("1 200 Ogrines", fenetre.TextoSoldeOgrines.Text!.Replace('\u202F', ' '));
+        Assert.Equal(["Aldrion (niv. 120)", "Selenya (niv. 85)", "Grimbald (niv. 60)"],
+            fenetre.ComboPersonajeBourse.Items.Select(p => p!.ToString()));
+        Assert.Contains("10 000 kamas = 1 Ogrine", fenetre.PieTauxBourse.Text!.Replace('\u202F', ' ').Replace(',', ' '));
+        Assert.Equal(2, fenetre.ListeOffresMarche.Children.Count);
+
+        // 25 000 kamas d'Aldrion : 2 Ogrines.
+        fenetre.CampoKamasBourse.Text = "25000";
+        Cliquer(fenetre.BotonEchangerBourse);
+        await AttendreAsync(() => fenetre.TextoSoldeOgrines.Text!.StartsWith("1\u202F202"));
+
+        // Offre de vente de 100 Ogrines : réservées, visible dans « mes offres ».
+        fenetre.CampoOgrinesOffre.Text = "100";
+        fenetre.CampoTauxOffre.Text = "12000";
+        Cliquer(fenetre.BotonCreerOffre);
+        await AttendreAsync(() => fenetre.TextoSoldeOgrines.Text!.StartsWith("1\u202F102"));
+        Assert.Contains("12\u202F000 K / Ogrine", Lignes(fenetre.ListeMesOffresMarche).Single());
+
+        // Achat au marché de 5 Ogrines à la meilleure offre (9 500) : 47 500 kamas de la banque WEB.
+        fenetre.CampoOgrinesOrdre.Text = "5";
+        Assert.Equal("ACHETER DES OGRINES", fenetre.TextoOrdreMarche.Text);
+        Cliquer(fenetre.BotonOrdreMarche);
+        await AttendreAsync(() => fenetre.TextoSoldeOgrines.Text!.StartsWith("1\u202F107"));
+        Assert.Equal("2\u202F500 K", fenetre.TextoSoldeKamasWeb.Text);
+
+        fenetre.CampoOgrinesOrdre.Text = "5000";
+        Cliquer(fenetre.BotonOrdreMarche);
+        Assert.Equal("L'ordre a échoué.", await AvisAsync(fenetre));
+    }
+
+    [AvaloniaFact]
+    public async Task Le_marche_met_un_personnage_en_vente()
+    {
+        await using Banc banc = await DemarrerAsync();
+        MainWindow fenetre = await OuvrirAsync("alice", "bob");
+        await SectionAsync(fenetre, "Marche", () => fenetre.ListeMesAnnoncesMarche.Children.Count > 0);
+        Assert.Contains("Pikette", Lignes(fenetre.ListeAnnoncesMarche).Single());
+
+        fenetre.ComboPersonajeMarche.SelectedIndex = 2;
+        fenetre.CampoPrixMarche.Text = "1 500";
+        Cliquer(fenetre.BotonVendrePersonnage);
+        await AttendreAsync(() => Lignes(fenetre.ListeAnnoncesMarche).Count == 2);
+        Assert.Contains("Grimbald", Lignes(fenetre.ListeAnnoncesMarche)[1]);
+
+        // Le personnage est à bob : « mes annonces » d'alice, le compte actif, reste vide.
+        Assert.Equal(["Aucune annonce en cours."], Lignes(fenetre.ListeMesAnnoncesMarche));
+        fenetre.ComboPersonajeMarche.SelectedIndex = 2;
+        fenetre.CampoPrixMarche.Text = "900";
+        Cliquer(fenetre.BotonVendrePersonnage);
+        Assert.Equal("Ce personnage est déjà en vente.", await AvisAsync(fenetre));
+    }
+
+    [AvaloniaFact]
+    public async Task Le_pass_de_combat_montre_palier_et_progression()
+    {
+        await using Banc banc = await DemarrerAsync();
+        MainWindow fenetre = await OuvrirAsync("alice");
+        await SectionAsync(fenetre, "PassCombat", () => fenetre.ListePaliersPassCombat.Children.Count > 0);
+
+        Assert.Equal("2 / 10", fenetre.TextoPalierPassCombat.Text);
+        Assert.Equal("12 / 15 donjons vaincus pour le palier 3.", fenetre.TextoProgressionPassCombat.Text);
+        Assert.Equal(10, fenetre.ListePaliersPassCombat.Children.Count);
+        Assert.True(fenetre.BotonAcheterPassCombat.IsEnabled);
+    }
+
+    [AvaloniaFact]
+    public async Task Le_profil_montre_les_comptes_et_change_pseudo_et_mot_de_passe()
+    {
+        await using Banc banc = await DemarrerAsync();
+        MainWindow fenetre = await OuvrirAsync("alice", "bob");
+        await SectionAsync(fenetre, "Comptes", () => fenetre.ListeHistorique.Children.Count > 0);
+        Assert.Equal(2, fenetre.ListeComptes.Children.Count);
+        Assert.StartsWith("Alice (alice) | 1\u202F200 Ogrines", Lignes(fenetre.ListeComptes)[0]);
+
+        fenetre.CampoNouveauPseudo.Text = "Alicia";
+        Cliquer(fenetre.BotonChangerPseudo);
+        await AttendreAsync(() => fenetre.TextoProfilCompte.Text == "Alicia (alice)");
+        Assert.StartsWith("Alicia (alice)", Lignes(fenetre.ListeComptes)[0]);
+
+        fenetre.CampoAncienMotDePasse.Text = "faux";
+        fenetre.CampoNouveauMotDePasse.Text = "nouveau";
+        Cliquer(fenetre.BotonChangerMotDePasse);
+        Assert.Equal("L'ancien mot de passe est incorrect.", await AvisAsync(fenetre));
+        fenetre.CampoAncienMotDePasse.Text = "alice123";
+        fenetre.CampoNouveauMotDePasse.Text = "ab";
+        Cliquer(fenetre.BotonChangerMotDePasse);
+        Assert.Equal("Le nouveau mot de passe doit faire entre 3 et 32 caractères.", await AvisAsync(fenetre));
+    }
+
+    [AvaloniaFact]
+    public async Task Les_journaux_du_jeu_sont_envoyes()
+    {
+        await using Banc banc = await DemarrerAsync();
+        string jeu = Path.Combine(banc.Dossier, "data", "Talvavo", "Jeu", "logs");
+        Directory.CreateDirectory(jeu);
+        File.WriteAllText(Path.Combine(jeu, "client.log"), "erreur de carte");
+        MainWindow fenetre = await OuvrirAsync();
+
+        Cliquer(fenetre.BotonEnvoyerJournaux);
+        await AttendreAsync(() => Toasts(fenetre).Count == 1);
+        Assert.Equal("Connecte-toi d'abord à ton compte dans le launcher.", Toasts(fenetre)[0]);
+
+        fenetre = await OuvrirAsync("alice");
+        Cliquer(fenetre.BotonEnvoyerJournaux);
+        await AttendreAsync(() => Toasts(fenetre).Any(t => t.StartsWith("1 journal envoyé au staff")));
+    }
+}
