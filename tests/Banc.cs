@@ -35,7 +35,8 @@ public sealed class Banc : IAsyncDisposable
 
     private Banc(string dossier) => Dossier = dossier;
 
-    public static async Task<Banc> DemarrerAsync()
+    /// <summary>Sans <paramref name="attendreManifeste"/>, le bouchon calcule peut-être encore son manifeste (503).</summary>
+    public static async Task<Banc> DemarrerAsync(bool attendreManifeste = true)
     {
         var banc = new Banc(Directory.CreateTempSubdirectory("lorrono").FullName);
         // GetFolderPath ne rend ces dossiers que s'ils existent.
@@ -56,6 +57,9 @@ public sealed class Banc : IAsyncDisposable
         await banc._serveur.StartAsync();
         LauncherPreferences.Escribir("hote", hote);
         LauncherPreferences.Escribir("site", $"http://{hote}:8888");
+        using var http = new HttpClient();
+        while (attendreManifeste && !(await http.GetAsync($"http://{hote}:8888/client/manifest")).IsSuccessStatusCode)
+            await Task.Delay(50);
         return banc;
     }
 

@@ -157,4 +157,31 @@ public class MainWindowTests
         Cliquer(fenetre.BotonEnvoyerJournaux);
         await AttendreAsync(() => Toasts(fenetre).Any(t => t.StartsWith("1 journal envoyé au staff")));
     }
+
+    [AvaloniaFact]
+    public async Task Jouer_installe_puis_met_a_jour_le_jeu()
+    {
+        await using Banc banc = await DemarrerAsync();
+        MainWindow fenetre = await OuvrirAsync();
+        await AttendreAsync(() => (string?)fenetre.BotonJeu.Content == "INSTALLER");
+
+        Cliquer(fenetre.BotonJeu);
+        await AttendreAsync(() => fenetre.TextoEstadoJuego.Text == "Le jeu est à jour.");
+        string jeu = Path.Combine(banc.Dossier, "data", "Talvavo", "Jeu");
+        string serveur = Path.Combine(banc.DossierServeur, "jeu");
+        foreach (string fichier in Directory.EnumerateFiles(serveur, "*", SearchOption.AllDirectories))
+            Assert.Equal(File.ReadAllText(fichier), File.ReadAllText(Path.Combine(jeu, Path.GetRelativePath(serveur, fichier))));
+        Assert.True(File.Exists(Path.Combine(banc.Dossier, "data", "Talvavo", "jeu.json")));
+        Assert.False(fenetre.BotonJeu.IsVisible);
+
+        File.AppendAllText(Path.Combine(serveur, "config.xml"), "<!-- nouvelle version -->");
+        await SectionAsync(fenetre, "Jugar", () => (string?)fenetre.BotonJeu.Content == "METTRE À JOUR");
+        Assert.StartsWith("Mise à jour disponible : 1 fichier(s)", fenetre.TextoEstadoJuego.Text);
+
+        await banc.ArreterServeurAsync();
+        Cliquer(fenetre.BotonJeu);
+        await AttendreAsync(() => (string?)fenetre.BotonJeu.Content == "RÉESSAYER");
+        Assert.StartsWith("L'installation a échoué : ", fenetre.TextoEstadoJuego.Text);
+        Assert.True(fenetre.BotonJeu.IsEnabled);
+    }
 }

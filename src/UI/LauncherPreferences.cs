@@ -25,6 +25,9 @@ internal static class LauncherPreferences
     /// <summary>Hôte du serveur du jeu (manifeste, fichiers, actions du launcher).</summary>
     public static string Hote => Leer("hote") ?? "lorrono.invalid";
 
+    /// <summary>Débit maximal de téléchargement en octets/s (réglage « limite » en Ko/s) ; 0 = illimité.</summary>
+    public static long LimiteDescarga => long.TryParse(Leer("limite"), out long ko) && ko > 0 ? ko * 1024 : 0;
+
     public static string? Leer(string cle) => Lignes().TryGetValue(cle, out string? valeur) ? valeur : null;
 
     /// <summary>Une valeur null retire la clé.</summary>

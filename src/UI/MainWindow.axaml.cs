@@ -11,6 +11,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
+using LorroNo.Launcher.Install;
 using LorroNo.Launcher.Network;
 
 namespace LorroNo.Launcher.UI;
@@ -22,6 +23,8 @@ public sealed partial class MainWindow : Window
     /// <summary>Donjons à vaincre par palier du Pass de Combat (règle du serveur).</summary>
     private const long DonjonsParPalier = 5;
 
+    private readonly ManagedClient _cliente = new(LauncherPreferences.Hote);
+    private EstadoJuego _estadoJuego;
     private readonly List<TeamAccount> _cuentas;
     private string? _cuentaActiva;
     private string _ongletMarche = "vend_ogrines";
@@ -46,6 +49,7 @@ public sealed partial class MainWindow : Window
         _cuentas = LauncherPreferences.Cuentas();
         _cuentaActiva = LauncherPreferences.Leer("cuentaActiva");
         RenderCuentas();
+        _ = VerificarJuegoAsync();
 
         // Les aperçus suivent la saisie ; ils rendent aussi la main aux boutons
         // laissés inactifs par une action refusée.
@@ -80,6 +84,7 @@ public sealed partial class MainWindow : Window
         }
         switch (seccion)
         {
+            case Seccion.Jugar: await VerificarJuegoAsync(); break;
             case Seccion.Bourse: await RefrescarBourseAsync(); break;
             case Seccion.Marche: await RefrescarMarcheAsync(); break;
             case Seccion.PassCombat: await RefrescarPassCombatAsync(); break;
@@ -94,6 +99,71 @@ public sealed partial class MainWindow : Window
         // Le pseudo a pu changer : les comptes sont réécrits avant le rechargement.
         LauncherPreferences.GuardarCuentas(_cuentas, CuentaBourseActiva()?.Login);
         await PreparerSolteDexAsync();
+    }
+
+    // ---- Jouer : installation et mise à jour du jeu ----
+
+    /// <summary>État du jeu d'après le manifeste du serveur ; injoignable ou en préparation : rien n'est proposé.</summary>
+    private async Task VerificarJuegoAsync()
+    {
+        if (_estadoJuego == EstadoJuego.Instalando)
+            return;
+        InstallPlan? plan = await _cliente.CheckAsync(CancellationToken.None);
+        if (plan == null)
+            MostrarEstadoJuego(EstadoJuego.Oculto, "Serveur injoignable ou en préparation : réessaie plus tard.");
+        else if (!_cliente.IsInstalled)
+            MostrarEstadoJuego(EstadoJuego.Falta, $"Le jeu n'est pas installé ({Court(plan.Bytes)} o à télécharger).");
+        else if (!plan.UpToDate)
+            MostrarEstadoJuego(EstadoJuego.Actualizar, $"Mise à jour disponible : {plan.ToDownload.Count} fichier(s), {Court(plan.Bytes)} o.");
+        else
+            MostrarEstadoJuego(EstadoJuego.Oculto, "Le jeu est à jour.");
+    }
+
+    private void MostrarEstadoJuego(EstadoJuego estado, string texte)
+    {
+        _estadoJuego = estado;
+        TextoEstadoJuego.Text = texte;
+        BarreJeu.IsVisible = estado == EstadoJuego.Instalando;
+        BotonJeu.IsVisible = estado != EstadoJuego.Oculto;
+        BotonJeu.IsEnabled = estado != EstadoJuego.Instalando;
+        BotonJeu.Content = estado switch
+        {
+            EstadoJuego.Falta => "INSTALLER",
+            EstadoJuego.Actualizar => "METTRE À JOUR",
+            EstadoJuego.Error => "RÉESSAYER",
+            _ => "…",
+        };
+    }
+
+    private async void OnInstallerJeuClick(object? sender, RoutedEventArgs e)
+    {
+        if (_estadoJuego == EstadoJuego.Instalando)
+            return;
+        MostrarEstadoJuego(EstadoJuego.Instalando, "Lecture du manifeste…");
+        _cliente.BytesPerSecondLimit = LauncherPreferences.LimiteDescarga;
+        var progreso = new Progress<InstallProgress>(p =>
+        {
+            BarreJeu.Maximum = Math.Max(1, p.Total);
+            BarreJeu.Value = p.Done;
+            TextoEstadoJuego.Text = p.Phase switch
+            {
+                "preparing" => $"Le serveur prépare les fichiers : {p.Done} / {p.Total}.",
+                "verify" => $"Vérification : {p.FilesDone} / {p.FilesTotal} fichiers.",
+                "download" => $"Téléchargement : {Court(p.Done)} o / {Court(p.Total)} o, {p.FilesDone} / {p.FilesTotal} fichiers, {Court((long)p.BytesPerSecond)} o/s.",
+                "done" => "Installation terminée.",
+                _ => "Lecture du manifeste…",
+            };
+        });
+        try
+        {
+            await Task.Run(() => _cliente.InstallAsync(progreso, CancellationToken.None));
+            _estadoJuego = EstadoJuego.Oculto;
+            await VerificarJuegoAsync();
+        }
+        catch (Exception ex)
+        {
+            MostrarEstadoJuego(EstadoJuego.Error, "L'installation a échoué : " + ex.Message);
+        }
     }
 
     // ---- Comptes du launcher ----
