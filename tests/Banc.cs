@@ -36,7 +36,7 @@ public sealed class Banc : IAsyncDisposable
     private Banc(string dossier) => Dossier = dossier;
 
     /// <summary>Sans <paramref name="attendreManifeste"/>, le bouchon calcule peut-être encore son manifeste (503).</summary>
-    public static async Task<Banc> DemarrerAsync(bool attendreManifeste = true)
+    public static async Task<Banc> DemarrerAsync(bool attendreManifeste = true, string? versionLauncher = null)
     {
         var banc = new Banc(Directory.CreateTempSubdirectory("lorrono").FullName);
         // GetFolderPath ne rend ces dossiers que s'ils existent.
@@ -52,11 +52,16 @@ public sealed class Banc : IAsyncDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(cible)!);
             File.Copy(fichier, cible);
         }
+        string donnees = Path.Combine(banc.DossierServeur, "donnees.json");
+        if (versionLauncher != null)
+            File.WriteAllText(donnees, File.ReadAllText(donnees).Replace("\"version\": \"1.5.3\", \"notes\"", $"\"version\": \"{versionLauncher}\", \"notes\""));
         string hote = $"127.{Random.Shared.Next(1, 255)}.{Random.Shared.Next(1, 255)}.{Random.Shared.Next(2, 255)}";
         banc._serveur = Serveur.Creer(banc.DossierServeur, $"http://{hote}:8888", $"http://{hote}:8889");
         await banc._serveur.StartAsync();
         LauncherPreferences.Escribir("hote", hote);
         LauncherPreferences.Escribir("site", $"http://{hote}:8888");
+        // Le changelog du bouchon est déjà vu : ses dialogues ne gênent pas les autres tests.
+        LauncherPreferences.DernierChangelog = 1;
         using var http = new HttpClient();
         while (attendreManifeste && !(await http.GetAsync($"http://{hote}:8888/client/manifest")).IsSuccessStatusCode)
             await Task.Delay(50);

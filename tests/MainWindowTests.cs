@@ -184,4 +184,21 @@ public class MainWindowTests
         Assert.StartsWith("L'installation a échoué : ", fenetre.TextoEstadoJuego.Text);
         Assert.True(fenetre.BotonJeu.IsEnabled);
     }
+
+    [AvaloniaFact]
+    public async Task Au_lancement_une_version_plus_recente_puis_le_changelog_une_seule_fois()
+    {
+        await using Banc banc = await DemarrerAsync(versionLauncher: "1.6.0");
+        LauncherPreferences.Escribir("changelog", null);
+        MainWindow fenetre = await OuvrirAsync();
+
+        Assert.StartsWith("La version 1.6.0 du launcher est disponible", await AvisAsync(fenetre));
+        Assert.Equal("Le launcher a été mis à jour : version 1.5.3 du 2026-12-01.", await AvisAsync(fenetre));
+        Assert.Equal(1, LauncherPreferences.DernierChangelog);
+
+        await banc.ArreterServeurAsync();
+        fenetre = await OuvrirAsync();
+        await Task.Delay(500);
+        Assert.Empty(fenetre.OwnedWindows);
+    }
 }

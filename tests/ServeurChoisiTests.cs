@@ -27,13 +27,13 @@ public class ServeurChoisiTests
     {
         await using Banc banc = await Banc.DemarrerAsync();
         string principal = LauncherPreferences.Path;
+        string[] reglages = File.ReadAllLines(principal);
         File.AppendAllLines(principal, ["cuenta0=alice\tjeton\tAlice", "cuentaActiva=alice", "TokenJeu=x", "MonCompte=y", "cliente=z", "=vide", "sans-egal"]);
 
         ServeurChoisi.Appliquer(["--serveur=sly"]);
 
         Assert.EndsWith("lanzadorSly.cfg", LauncherPreferences.Path);
-        Assert.Equal(File.ReadAllLines(principal).Where(l => l.StartsWith("hote=") || l.StartsWith("site=")),
-            File.ReadAllLines(LauncherPreferences.Path));
+        Assert.Equal(reglages, File.ReadAllLines(LauncherPreferences.Path));
         Assert.Empty(LauncherPreferences.Cuentas());
     }
 }

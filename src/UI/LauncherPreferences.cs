@@ -28,6 +28,13 @@ internal static class LauncherPreferences
     /// <summary>Débit maximal de téléchargement en octets/s (réglage « limite » en Ko/s) ; 0 = illimité.</summary>
     public static long LimiteDescarga => long.TryParse(Leer("limite"), out long ko) && ko > 0 ? ko * 1024 : 0;
 
+    /// <summary>Id du dernier changelog montré au joueur.</summary>
+    public static int DernierChangelog
+    {
+        get => int.TryParse(Leer("changelog"), out int id) ? id : 0;
+        set => Escribir("changelog", value.ToString());
+    }
+
     public static string? Leer(string cle) => Lignes().TryGetValue(cle, out string? valeur) ? valeur : null;
 
     /// <summary>Une valeur null retire la clé.</summary>

@@ -50,6 +50,7 @@ public sealed partial class MainWindow : Window
         _cuentaActiva = LauncherPreferences.Leer("cuentaActiva");
         RenderCuentas();
         _ = VerificarJuegoAsync();
+        Opened += async (_, _) => await VerificarLauncherAsync();
 
         // Les aperçus suivent la saisie ; ils rendent aussi la main aux boutons
         // laissés inactifs par une action refusée.
@@ -99,6 +100,27 @@ public sealed partial class MainWindow : Window
         // Le pseudo a pu changer : les comptes sont réécrits avant le rechargement.
         LauncherPreferences.GuardarCuentas(_cuentas, CuentaBourseActiva()?.Login);
         await PreparerSolteDexAsync();
+    }
+
+    // ---- Au lancement : version du launcher et changelog ----
+
+    private async Task VerificarLauncherAsync()
+    {
+        LauncherUpdateCheck.UpdateInfo? maj = await LauncherUpdateCheck.CheckForUpdateAsync();
+        if (maj != null
+            && await Dialogs.ConfirmAsync(this, "Mise à jour du launcher",
+                $"La version {maj.Version} du launcher est disponible (tu as la {LauncherUpdateCheck.CurrentVersion}).\n\n{maj.Notes}",
+                "TÉLÉCHARGER", "PLUS TARD")
+            && Uri.TryCreate(maj.Url, UriKind.Absolute, out Uri? url))
+            await Launcher.LaunchUriAsync(url);
+
+        LauncherUpdateCheck.ChangelogInfo? nouveautes = await LauncherUpdateCheck.CheckChangelogAsync(LauncherPreferences.DernierChangelog);
+        if (nouveautes == null)
+            return;
+        // Retenu avant d'être montré : il ne s'affiche qu'une fois.
+        LauncherPreferences.DernierChangelog = nouveautes.Id;
+        await Dialogs.ShowAsync(this, "Nouveautés",
+            $"Le launcher a été mis à jour : version {nouveautes.Version} du {nouveautes.CreatedAt}.", "OK");
     }
 
     // ---- Jouer : installation et mise à jour du jeu ----
