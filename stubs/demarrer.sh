@@ -12,4 +12,7 @@ dotnet build "$racine/stubs/Serveur" -v q -nologo
 dotnet "$racine/stubs/Serveur/bin/Debug/net10.0/Serveur.dll" "$racine/stubs/Serveur" &
 serveur=$!
 trap 'kill $serveur' EXIT
-XDG_CONFIG_HOME="$essai/config" XDG_DATA_HOME="$essai/data" "$racine/src/bin/Debug/net10.0/LorroNo.Launcher" "$@"
+lanceur="$racine/src/bin/Debug/net10.0/LorroNo.Launcher"
+XDG_CONFIG_HOME="$essai/config" XDG_DATA_HOME="$essai/data" "$lanceur" "$@" || true
+# Un changement de serveur relance le launcher : le bouchon reste tant qu'une instance tourne.
+while pgrep -f "^$lanceur" > /dev/null; do sleep 1; done

@@ -201,4 +201,21 @@ public class MainWindowTests
         await Task.Delay(500);
         Assert.Empty(fenetre.OwnedWindows);
     }
+
+    [AvaloniaFact]
+    public async Task Les_reglages_gardent_la_limite_et_basculent_de_serveur()
+    {
+        await using Banc banc = await DemarrerAsync();
+        MainWindow fenetre = await OuvrirAsync();
+        Assert.False(fenetre.CasillaInicio.IsChecked);
+
+        fenetre.CampoLimite.Text = "50";
+        await AttendreAsync(() => LauncherPreferences.LimiteDescarga == 50 * 1024);
+        fenetre.CampoLimite.Text = "0";
+        await AttendreAsync(() => LauncherPreferences.LimiteDescarga == 0);
+
+        Cliquer(fenetre.BotonBasculer);
+        Assert.Equal("sly", File.ReadAllText(Path.Combine(banc.Dossier, "config", "Talvavo", "serveur.txt")));
+        Assert.False(fenetre.IsVisible);
+    }
 }

@@ -52,6 +52,14 @@ public sealed partial class MainWindow : Window
         _ = VerificarJuegoAsync();
         Opened += async (_, _) => await VerificarLauncherAsync();
 
+        // Réglages : lus avant d'écouter leurs changements.
+        CasillaInicio.IsChecked = StartupShortcut.IsEnabled();
+        CasillaInicio.IsCheckedChanged += (_, _) => StartupShortcut.SetEnabled(CasillaInicio.IsChecked == true);
+        CampoLimite.Text = LauncherPreferences.Leer("limite");
+        CampoLimite.TextChanged += (_, _) =>
+            LauncherPreferences.Escribir("limite", Entier(CampoLimite) > 0 ? Entier(CampoLimite).ToString() : null);
+        BotonBasculer.Content = LorroNo.Instancia.EsSecundaria ? "REVENIR AU SERVEUR PRINCIPAL" : "PASSER AU SERVEUR SLY";
+
         // Les aperçus suivent la saisie ; ils rendent aussi la main aux boutons
         // laissés inactifs par une action refusée.
         ComboPersonajeBourse.SelectionChanged += (_, _) => RecalcularApercuBourse();
@@ -134,9 +142,9 @@ public sealed partial class MainWindow : Window
         if (plan == null)
             MostrarEstadoJuego(EstadoJuego.Oculto, "Serveur injoignable ou en préparation : réessaie plus tard.");
         else if (!_cliente.IsInstalled)
-            MostrarEstadoJuego(EstadoJuego.Falta, $"Le jeu n'est pas installé ({Court(plan.Bytes)} o à télécharger).");
+            MostrarEstadoJuego(EstadoJuego.Falta, $"Le jeu n'est pas installé ({Octets(plan.Bytes)} à télécharger).");
         else if (!plan.UpToDate)
-            MostrarEstadoJuego(EstadoJuego.Actualizar, $"Mise à jour disponible : {plan.ToDownload.Count} fichier(s), {Court(plan.Bytes)} o.");
+            MostrarEstadoJuego(EstadoJuego.Actualizar, $"Mise à jour disponible : {plan.ToDownload.Count} fichier(s), {Octets(plan.Bytes)}.");
         else
             MostrarEstadoJuego(EstadoJuego.Oculto, "Le jeu est à jour.");
     }
@@ -171,7 +179,7 @@ public sealed partial class MainWindow : Window
             {
                 "preparing" => $"Le serveur prépare les fichiers : {p.Done} / {p.Total}.",
                 "verify" => $"Vérification : {p.FilesDone} / {p.FilesTotal} fichiers.",
-                "download" => $"Téléchargement : {Court(p.Done)} o / {Court(p.Total)} o, {p.FilesDone} / {p.FilesTotal} fichiers, {Court((long)p.BytesPerSecond)} o/s.",
+                "download" => $"Téléchargement : {Octets(p.Done)} / {Octets(p.Total)}, {p.FilesDone} / {p.FilesTotal} fichiers, {Octets((long)p.BytesPerSecond)}/s.",
                 "done" => "Installation terminée.",
                 _ => "Lecture du manifeste…",
             };
@@ -186,6 +194,13 @@ public sealed partial class MainWindow : Window
         {
             MostrarEstadoJuego(EstadoJuego.Error, "L'installation a échoué : " + ex.Message);
         }
+    }
+
+    /// <summary>Relance le launcher contre l'autre serveur ; cette instance se ferme.</summary>
+    private void OnBasculerClick(object? sender, RoutedEventArgs e)
+    {
+        ServeurChoisi.Basculer(LorroNo.Instancia.EsSecundaria ? "gwo" : "sly");
+        Close();
     }
 
     // ---- Comptes du launcher ----
@@ -261,6 +276,8 @@ public sealed partial class MainWindow : Window
         >= 1_000 => (n / 1e3).ToString("0.#", Fr) + " K",
         _ => n.ToString(Fr),
     };
+
+    private static string Octets(long n) => Court(n) + (Math.Abs(n) < 1_000 ? " o" : "o");
 
     /// <summary>Un entier saisi, espaces de groupement ôtés ; 0 s'il ne se lit pas.</summary>
     private static long Entier(TextBox champ)
