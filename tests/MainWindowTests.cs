@@ -66,8 +66,8 @@ public class MainWindowTests
         fenetre.CampoOgrinesOffre.Text = "100";
         fenetre.CampoTauxOffre.Text = "12000";
         Cliquer(fenetre.BotonCreerOffre);
-        await AttendreAsync(() => fenetre.TextoSoldeOgrines.Text!.StartsWith("1\u202F102"));
-        Assert.Contains("12\u202F000 K / Ogrine", Lignes(fenetre.ListeMesOffresMarche).Single());
+        await AttendreAsync(() => Lignes(fenetre.ListeMesOffresMarche).Single().Contains("12\u202F000 K / Ogrine"));
+        Assert.StartsWith("1\u202F102", fenetre.TextoSoldeOgrines.Text);
 
         // Achat au marché de 5 Ogrines à la meilleure offre (9 500) : 47 500 kamas de la banque WEB.
         fenetre.CampoOgrinesOrdre.Text = "5";
@@ -217,5 +217,34 @@ public class MainWindowTests
         Cliquer(fenetre.BotonBasculer);
         Assert.Equal("sly", File.ReadAllText(Path.Combine(banc.Dossier, "config", "Talvavo", "serveur.txt")));
         Assert.False(fenetre.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task La_bourse_depose_et_retire_des_kamas_et_change_d_onglet()
+    {
+        await using Banc banc = await DemarrerAsync();
+        MainWindow fenetre = await OuvrirAsync("alice");
+        await SectionAsync(fenetre, "Bourse", () => fenetre.ComboPersonajeBourse.ItemCount > 0);
+
+        fenetre.CampoKamasBourse.Text = "30000";
+        Cliquer(fenetre.BotonDeposerBanque);
+        await AttendreAsync(() => fenetre.TextoSoldeKamasWeb.Text == "80\u202F000 K");
+        Assert.Equal("Aldrion a 220\u202F000 kamas.", fenetre.PieKamasDisponibles.Text);
+
+        fenetre.CampoKamasBourse.Text = "70000";
+        Cliquer(fenetre.BotonRetirerBanque);
+        await AttendreAsync(() => fenetre.TextoSoldeKamasWeb.Text == "10\u202F000 K");
+        fenetre.CampoKamasBourse.Text = "20000";
+        Cliquer(fenetre.BotonRetirerBanque);
+        Assert.Equal("Pas assez de kamas dans la banque WEB.", await AvisAsync(fenetre));
+        fenetre.CampoKamasBourse.Text = "900000";
+        Cliquer(fenetre.BotonDeposerBanque);
+        Assert.Equal("Ce personnage n'a pas assez de kamas.", await AvisAsync(fenetre));
+
+        Cliquer(fenetre.PestanaMarcheKamas);
+        Assert.StartsWith("Vend des kamas | 100 Ogrines", Lignes(fenetre.ListeOffresMarche).Single());
+        Assert.Equal("VENDRE DES OGRINES", fenetre.TextoOrdreMarche.Text);
+        Assert.True(fenetre.PestanaMarcheKamas.Classes.Contains("on"));
+        Assert.False(fenetre.PestanaMarcheOgrines.Classes.Contains("on"));
     }
 }

@@ -44,6 +44,14 @@ internal static class LauncherService
         return new BourseResult(r.Bien, Motif(r), Nombre(r, "ogrines"));
     }
 
+    /// <summary>Kamas du personnage vers la banque WEB de son compte.</summary>
+    public static Result DeposerKamas(string token, long personnage, long kamas)
+        => Simple(ControlClient.Pedir("deposer-kamas", new { personnage, kamas }, token));
+
+    /// <summary>Kamas de la banque WEB du compte vers le personnage.</summary>
+    public static Result RetirerKamas(string token, long personnage, long kamas)
+        => Simple(ControlClient.Pedir("retirer-kamas", new { personnage, kamas }, token));
+
     public static OrdreMarcheResult PasserOrdreMarche(string token, bool achete, long ogrines)
     {
         ControlClient.Respuesta r = ControlClient.Pedir("passer-ordre", new { achete, ogrines }, token);

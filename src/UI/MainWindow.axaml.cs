@@ -347,6 +347,63 @@ public sealed partial class MainWindow : Window
             ? $"= {N(montant / _tauxKamasParOgrine)} Ogrines ({N(montant / _tauxKamasParOgrine * _tauxKamasParOgrine)} kamas utilisés)"
             : $"Minimum {N(_tauxKamasParOgrine)} kamas.";
         BotonEchangerBourse.IsEnabled = !_bourseEnMarche && seleccion != null;
+        BotonDeposerBanque.IsEnabled = BotonEchangerBourse.IsEnabled;
+        BotonRetirerBanque.IsEnabled = BotonEchangerBourse.IsEnabled;
+    }
+
+    private async void OnDeposerBanqueClick(object? sender, RoutedEventArgs e)
+        => await DeplacerKamasBanqueAsync(true, BotonDeposerBanque, TextoDeposerBanque, "DÉPOSER");
+
+    private async void OnRetirerBanqueClick(object? sender, RoutedEventArgs e)
+        => await DeplacerKamasBanqueAsync(false, BotonRetirerBanque, TextoRetirerBanque, "RETIRER");
+
+    /// <summary>Dépôt (ou retrait) de kamas entre le personnage choisi et la banque WEB de son compte.</summary>
+    private async Task DeplacerKamasBanqueAsync(bool depot, Button bouton, TextBlock texte, string libelle)
+    {
+        if (_bourseEnMarche)
+            return;
+        PersonnageBourse? seleccion = ComboPersonajeBourse.SelectedItem as PersonnageBourse;
+        long montant = MontantSaisi();
+        if (seleccion == null || montant <= 0)
+            return;
+
+        _bourseEnMarche = true;
+        bouton.IsEnabled = false;
+        texte.Text = "…";
+        LauncherService.Result resultat = await Task.Run(() => depot
+            ? LauncherService.DeposerKamas(seleccion.Token, seleccion.CharacterId, montant)
+            : LauncherService.RetirerKamas(seleccion.Token, seleccion.CharacterId, montant));
+        _bourseEnMarche = false;
+        bouton.IsEnabled = true;
+        texte.Text = libelle;
+        if (!resultat.Success)
+        {
+            Avisar(resultat.Message switch
+            {
+                "kamas-insuffisants" => "Ce personnage n'a pas assez de kamas.",
+                "kamas-web-insuffisants" => "Pas assez de kamas dans la banque WEB.",
+                "personnage-invalide" => "Ce personnage n'est plus valide.",
+                "montant-invalide" => "Montant invalide.",
+                _ => depot ? "Le dépôt a échoué." : "Le retrait a échoué.",
+            });
+            return;
+        }
+        CampoKamasBourse.Text = "";
+        ToastNotifier.Mostrar(this, "Bourse aux Kamas", depot
+            ? $"{N(montant)} kamas de {seleccion.Nom} déposés dans la banque WEB."
+            : $"{N(montant)} kamas retirés de la banque WEB vers {seleccion.Nom}.");
+        await RefrescarBourseAsync();
+    }
+
+    /// <summary>Onglet du marché : les offres de ce côté, le sens de l'ordre et les aperçus.</summary>
+    private void OnPestanaMarcheClick(object? sender, RoutedEventArgs e)
+    {
+        _ongletMarche = sender == PestanaMarcheKamas ? "vend_kamas" : "vend_ogrines";
+        PestanaMarcheKamas.Classes.Set("on", _ongletMarche == "vend_kamas");
+        PestanaMarcheOgrines.Classes.Set("on", _ongletMarche == "vend_ogrines");
+        RenderCarnet();
+        RecalcularApercuCreerOffre();
+        RecalcularApercuOrdreMarche();
     }
 
     private void RecalcularApercuCreerOffre()
