@@ -133,6 +133,6 @@ public sealed class Banc : IAsyncDisposable
 
     /// <summary>Les textes d'une liste de lignes (chaque ligne : Grid d'étiquettes, ou texte seul).</summary>
     public static List<string> Lignes(StackPanel liste) => liste.Children
-        .Select(l => l is TextBlock t ? t.Text ?? "" : string.Join(" | ", l.GetLogicalChildren().OfType<TextBlock>().Select(t => t.Text)))
+        .Select(l => l is TextBlock t ? t.Text ?? "" : string.Join(" | ", l.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text)))
         .ToList();
 }

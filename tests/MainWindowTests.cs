@@ -1,4 +1,6 @@
 using Avalonia.Headless.XUnit;
+using Avalonia.Controls;
+using LorroNo.Launcher.Network;
 using LorroNo.Launcher.UI;
 using static LorroNo.Launcher.Tests.Banc;
 
@@ -246,5 +248,31 @@ public class MainWindowTests
         Assert.Equal("VENDRE DES OGRINES", fenetre.TextoOrdreMarche.Text);
         Assert.True(fenetre.PestanaMarcheKamas.Classes.Contains("on"));
         Assert.False(fenetre.PestanaMarcheOgrines.Classes.Contains("on"));
+    }
+
+    [AvaloniaFact]
+    public async Task Le_marche_ouvre_une_annonce_et_l_achete()
+    {
+        await using Banc banc = await DemarrerAsync();
+        MainWindow fenetre = await OuvrirAsync("alice", "bob");
+        await SectionAsync(fenetre, "Marche", () => fenetre.ComboPersonajeMarche.ItemCount == 3);
+        fenetre.ComboPersonajeMarche.SelectedIndex = 2;
+        fenetre.CampoPrixMarche.Text = "500";
+        Cliquer(fenetre.BotonVendrePersonnage);
+        await AttendreAsync(() => fenetre.ListeAnnoncesMarche.Children.Count == 2);
+
+        Cliquer((Button)fenetre.ListeAnnoncesMarche.Children[1]);
+        Assert.True(fenetre.CarteDetailAnnonce.IsVisible);
+        Assert.Equal("Grimbald, niveau 60 : 500 Ogrines, vendu par Bob.", fenetre.TextoDetailAnnonce.Text);
+        Cliquer(fenetre.BotonAcheterDetailAnnonce);
+        await AttendreAsync(() => fenetre.ListeAnnoncesMarche.Children.Count == 1);
+        List<TeamAccount> comptes = LauncherPreferences.Cuentas();
+        Assert.Equal(700, LauncherService.GetCompteDetail(comptes[0].Token)!.Ogrines);
+        Assert.Equal(600, LauncherService.GetCompteDetail(comptes[1].Token)!.Ogrines);
+        Assert.Contains("Grimbald", LauncherService.GetCharacters(comptes[0].Token).Select(c => c.Name));
+
+        Cliquer((Button)fenetre.ListeAnnoncesMarche.Children[0]);
+        Cliquer(fenetre.BotonAcheterDetailAnnonce);
+        Assert.Equal("Tu n'as pas assez d'Ogrines.", await AvisAsync(fenetre));
     }
 }

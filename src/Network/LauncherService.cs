@@ -61,6 +61,13 @@ internal static class LauncherService
     public static Result VendrePersonnage(string token, long personnage, long prix)
         => Simple(ControlClient.Pedir("vendre-personnage", new { personnage, prix }, token));
 
+    /// <summary>Achète une annonce du Marché ; Ogrines = le solde restant.</summary>
+    public static BourseResult AcheterAnnonce(string token, long annonce)
+    {
+        ControlClient.Respuesta r = ControlClient.Pedir("acheter-annonce", new { annonce }, token);
+        return new BourseResult(r.Bien, Motif(r), Nombre(r, "ogrines"));
+    }
+
     public static List<Character> GetCharacters(string token) => Lire<List<Character>>(token, "personnages") ?? [];
 
     public static CompteDetail? GetCompteDetail(string token) => Lire<CompteDetail>(token, "compte");

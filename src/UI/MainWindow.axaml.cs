@@ -447,11 +447,60 @@ public sealed partial class MainWindow : Window
 
     // ---- Marché ----
 
-    private static Grid LigneAnnonceMarche(AnnonceMarche annonce, string token) => Ligne("3*,*,2*,2*",
-        Etiqueta(annonce.Nom, 1.0, true),
-        Etiqueta($"niv. {annonce.Niveau}", 0.8, false),
-        Etiqueta(N(annonce.Prix) + " Ogrines", 1.0, false),
-        Etiqueta(annonce.Mienne ? "ton annonce" : "par " + annonce.Vendeur, 0.7, false));
+    /// <summary>Une annonce ; un clic ouvre sa carte de détail.</summary>
+    private Button LigneAnnonceMarche(AnnonceMarche annonce, string token)
+    {
+        var ligne = new Button
+        {
+            Background = Brushes.Transparent,
+            Padding = new Thickness(0),
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+            Content = Ligne("3*,*,2*,2*",
+                Etiqueta(annonce.Nom, 1.0, true),
+                Etiqueta($"niv. {annonce.Niveau}", 0.8, false),
+                Etiqueta(N(annonce.Prix) + " Ogrines", 1.0, false),
+                Etiqueta(annonce.Mienne ? "ton annonce" : "par " + annonce.Vendeur, 0.7, false)),
+        };
+        ligne.Click += (_, _) =>
+        {
+            _annonceDetailSelectionnee = annonce.Id;
+            TextoDetailAnnonce.Text = $"{annonce.Nom}, niveau {annonce.Niveau} : {N(annonce.Prix)} Ogrines, vendu par {annonce.Vendeur}.";
+            CarteDetailAnnonce.IsVisible = true;
+        };
+        return ligne;
+    }
+
+    private async void OnAcheterAnnonceClick(object? sender, RoutedEventArgs e)
+    {
+        if (_marchePersoEnMarche)
+            return;
+        TeamAccount? cuenta = CuentaBourseActiva();
+        long annonce = _annonceDetailSelectionnee;
+        if (cuenta == null || annonce == 0)
+            return;
+
+        _marchePersoEnMarche = true;
+        BotonAcheterDetailAnnonce.IsEnabled = false;
+        TextoAcheterDetailAnnonce.Text = "…";
+        LauncherService.BourseResult resultat = await Task.Run(() => LauncherService.AcheterAnnonce(cuenta.Token, annonce));
+        _marchePersoEnMarche = false;
+        BotonAcheterDetailAnnonce.IsEnabled = true;
+        TextoAcheterDetailAnnonce.Text = "ACHETER";
+        if (!resultat.Success)
+        {
+            Avisar(resultat.Message switch
+            {
+                "ogrines-insuffisantes" => "Tu n'as pas assez d'Ogrines.",
+                "propre-annonce" => "C'est ta propre annonce.",
+                "annonce-introuvable" => "Cette annonce n'existe plus.",
+                _ => "L'achat a échoué.",
+            });
+            return;
+        }
+        ToastNotifier.Mostrar(this, "Marché des personnages", $"Personnage acheté : il te reste {N(resultat.Ogrines)} Ogrines.");
+        await RefrescarMarcheAsync();
+    }
 
     private static Grid LigneMonAnnonceMarche(AnnonceMarche annonce) => Ligne("3*,*,2*",
         Etiqueta(annonce.Nom, 1.0, true),
