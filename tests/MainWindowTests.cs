@@ -275,4 +275,20 @@ public class MainWindowTests
         Cliquer(fenetre.BotonAcheterDetailAnnonce);
         Assert.Equal("Tu n'as pas assez d'Ogrines.", await AvisAsync(fenetre));
     }
+
+    [AvaloniaFact]
+    public async Task Le_pass_de_combat_s_achete_avec_assez_d_ogrines()
+    {
+        await using Banc banc = await DemarrerAsync();
+        MainWindow fenetre = await OuvrirAsync("alice", "bob");
+        await SectionAsync(fenetre, "PassCombat", () => fenetre.BotonAcheterPassCombat.IsVisible);
+
+        Cliquer(fenetre.BotonAcheterPassCombat);
+        await AttendreAsync(() => !fenetre.BotonAcheterPassCombat.IsVisible);
+        Assert.Equal(700, LauncherService.GetCompteDetail(LauncherPreferences.Cuentas()[0].Token)!.Ogrines);
+
+        fenetre.ListaCuentas.SelectedIndex = 1;
+        await SectionAsync(fenetre, "PassCombat", () => fenetre.BotonAcheterPassCombat.IsVisible);
+        Assert.False(fenetre.BotonAcheterPassCombat.IsEnabled);
+    }
 }

@@ -68,6 +68,13 @@ internal static class LauncherService
         return new BourseResult(r.Bien, Motif(r), Nombre(r, "ogrines"));
     }
 
+    /// <summary>Achète le Pass de Combat premium ; Ogrines = le solde restant.</summary>
+    public static BourseResult AcheterPassCombat(string token)
+    {
+        ControlClient.Respuesta r = ControlClient.Pedir("acheter-pass", new { }, token);
+        return new BourseResult(r.Bien, Motif(r), Nombre(r, "ogrines"));
+    }
+
     public static List<Character> GetCharacters(string token) => Lire<List<Character>>(token, "personnages") ?? [];
 
     public static CompteDetail? GetCompteDetail(string token) => Lire<CompteDetail>(token, "compte");

@@ -511,6 +511,36 @@ public sealed partial class MainWindow : Window
 
     private static long DonjonsRequisPourPalier(int palier) => palier * DonjonsParPalier;
 
+    private async void OnAcheterPassCombatClick(object? sender, RoutedEventArgs e)
+    {
+        if (_passCombatEnMarche)
+            return;
+        TeamAccount? cuenta = CuentaBourseActiva();
+        if (cuenta == null)
+            return;
+
+        _passCombatEnMarche = true;
+        BotonAcheterPassCombat.IsEnabled = false;
+        TextoAcheterPassCombat.Text = "…";
+        LauncherService.BourseResult resultat = await Task.Run(() => LauncherService.AcheterPassCombat(cuenta.Token));
+        _passCombatEnMarche = false;
+        if (!resultat.Success)
+        {
+            Avisar(resultat.Message switch
+            {
+                "ogrines-insuffisantes" => "Tu n'as pas assez d'Ogrines.",
+                "deja-premium" => "Tu as déjà le Pass premium.",
+                _ => "L'achat du Pass a échoué.",
+            });
+        }
+        else
+        {
+            ToastNotifier.Mostrar(this, "Pass de Combat", $"Pass premium acheté : il te reste {N(resultat.Ogrines)} Ogrines.");
+        }
+        // Le bouton et son libellé suivent l'état relu.
+        await RefrescarPassCombatAsync();
+    }
+
     private void RenderPaliersPassCombat()
     {
         ListePaliersPassCombat.Children.Clear();
