@@ -1,5 +1,7 @@
 using Avalonia.Headless.XUnit;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Media.Imaging;
 using LorroNo.Launcher.Network;
 using LorroNo.Launcher.UI;
 using static LorroNo.Launcher.Tests.Banc;
@@ -290,5 +292,32 @@ public class MainWindowTests
         fenetre.ListaCuentas.SelectedIndex = 1;
         await SectionAsync(fenetre, "PassCombat", () => fenetre.BotonAcheterPassCombat.IsVisible);
         Assert.False(fenetre.BotonAcheterPassCombat.IsEnabled);
+    }
+
+    [AvaloniaFact]
+    public async Task Le_profil_change_d_avatar_et_le_garde()
+    {
+        await using Banc banc = await DemarrerAsync();
+        MainWindow fenetre = await OuvrirAsync("alice");
+        await SectionAsync(fenetre, "Comptes", () => fenetre.ListeHistorique.Children.Count > 0);
+        Assert.Null(fenetre.ImagenAvatarProfil.Source);
+
+        // Sans affichage, le sélecteur de fichiers revient vide, comme annulé : rien ne change.
+        Cliquer(fenetre.BotonChangerAvatar);
+        await Task.Delay(200);
+        Assert.Empty(fenetre.OwnedWindows);
+        Assert.Null(fenetre.ImagenAvatarProfil.Source);
+
+        using var png = new MemoryStream();
+        new RenderTargetBitmap(new PixelSize(8, 8)).Save(png);
+        png.Position = 0;
+        await fenetre.EnvoyerAvatarAsync(png);
+        Assert.Equal(new PixelSize(8, 8), ((Bitmap)fenetre.ImagenAvatarProfil.Source!).PixelSize);
+
+        MainWindow suivante = await OuvrirAsync();
+        await SectionAsync(suivante, "Comptes", () => suivante.ImagenAvatarProfil.Source != null);
+
+        await fenetre.EnvoyerAvatarAsync(new MemoryStream());
+        Assert.Equal("Cette image n'est pas acceptée (2 Mo au plus).", await AvisAsync(fenetre));
     }
 }

@@ -32,6 +32,9 @@ internal static class LauncherService
     public static Result ChangerPseudo(string token, string pseudo)
         => Simple(ControlClient.Pedir("changer-pseudo", new { pseudo }, token));
 
+    public static Result ChangerAvatar(string token, byte[] image)
+        => Simple(ControlClient.Pedir("changer-avatar", new { image = Convert.ToBase64String(image) }, token));
+
     public static MarcheResult CreerOffreMarche(string token, string sens, long ogrines, long taux)
     {
         ControlClient.Respuesta r = ControlClient.Pedir("creer-offre", new { sens, ogrines, taux }, token);

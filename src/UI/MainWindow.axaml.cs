@@ -11,6 +11,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
+using Avalonia.Platform.Storage;
 using LorroNo.Launcher.Install;
 using LorroNo.Launcher.Network;
 
@@ -444,6 +445,48 @@ public sealed partial class MainWindow : Window
     private static Grid LigneHistorique(LigneHistorique ligne, CultureInfo fr) => Ligne("160,*",
         Etiqueta(ligne.Date.ToLocalTime().ToString("g", fr), 0.7, false),
         Etiqueta(ligne.Texte, 1.0, false));
+
+    private async void OnChangerAvatarClick(object? sender, RoutedEventArgs e)
+    {
+        if (_avatarEnMarche || CuentaBourseActiva() == null)
+            return;
+        IReadOnlyList<IStorageFile> fichiers = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = "Choisis ton avatar",
+            FileTypeFilter = [FilePickerFileTypes.ImageAll],
+        });
+        // Sélecteur annulé : rien ne change.
+        if (fichiers.Count == 0)
+            return;
+        await using Stream image = await fichiers[0].OpenReadAsync();
+        await EnvoyerAvatarAsync(image);
+    }
+
+    /// <summary>L'image devient l'avatar du compte actif, puis le profil est rechargé.</summary>
+    internal async Task EnvoyerAvatarAsync(Stream image)
+    {
+        TeamAccount? active = CuentaBourseActiva();
+        if (_avatarEnMarche || active == null)
+            return;
+        _avatarEnMarche = true;
+        BotonChangerAvatar.IsEnabled = false;
+        TextoChangerAvatar.Text = "…";
+        using var memoire = new MemoryStream();
+        await image.CopyToAsync(memoire);
+        LauncherService.Result resultat = await Task.Run(() => LauncherService.ChangerAvatar(active.Token, memoire.ToArray()));
+        _avatarEnMarche = false;
+        BotonChangerAvatar.IsEnabled = true;
+        TextoChangerAvatar.Text = "Changer l'avatar";
+        if (!resultat.Success)
+        {
+            Avisar(resultat.Message == "image-invalide"
+                ? "Cette image n'est pas acceptée (2 Mo au plus)."
+                : "Le changement d'avatar a échoué.");
+            return;
+        }
+        ToastNotifier.Mostrar(this, "Profil", "Avatar changé.");
+        await RefrescarComptesAsync();
+    }
 
     // ---- Marché ----
 
