@@ -161,15 +161,18 @@ public sealed class ManagedClient {
         long done = 0;
         int doneFiles = 0;
         var lastTick = DateTime.UtcNow; long lastBytes = 0; double speed = 0;
+        var reportLock = new object(); // les 4 téléchargements rapportent en parallèle
         void Report(string phase) {
-            var now = DateTime.UtcNow;
-            if ((now - lastTick).TotalMilliseconds < 400 && phase == "download") return;
-            var bytes = Interlocked.Read(ref done);
-            var dt = Math.Max(0.001, (now - lastTick).TotalSeconds);
-            var inst = (bytes - lastBytes) / dt;
-            speed = speed == 0 ? inst : speed * 0.8 + inst * 0.2;
-            lastBytes = bytes; lastTick = now;
-            progress?.Report(new(bytes, needed, Volatile.Read(ref doneFiles), plan.ToDownload.Count, speed, phase));
+            lock (reportLock) {
+                var now = DateTime.UtcNow;
+                if ((now - lastTick).TotalMilliseconds < 400 && phase == "download") return;
+                var bytes = Interlocked.Read(ref done);
+                var dt = Math.Max(0.001, (now - lastTick).TotalSeconds);
+                var inst = (bytes - lastBytes) / dt;
+                speed = speed == 0 ? inst : speed * 0.8 + inst * 0.2;
+                lastBytes = bytes; lastTick = now;
+                progress?.Report(new(bytes, needed, Volatile.Read(ref doneFiles), plan.ToDownload.Count, speed, phase));
+            }
         }
 
         var limiter = new RateLimiter(BytesPerSecondLimit);
