@@ -55,6 +55,9 @@ public sealed class Banc : IAsyncDisposable
         string donnees = Path.Combine(banc.DossierServeur, "donnees.json");
         if (versionLauncher != null)
             File.WriteAllText(donnees, File.ReadAllText(donnees).Replace("\"version\": \"1.5.3\", \"notes\"", $"\"version\": \"{versionLauncher}\", \"notes\""));
+        // Sans attente, 20 fichiers : le bouchon met ses deux secondes pleines à les préparer.
+        for (int i = 0; !attendreManifeste && i < 15; i++)
+            File.WriteAllText(Path.Combine(banc.DossierServeur, "jeu", $"essai{i}.txt"), $"{i}");
         string hote = $"127.{Random.Shared.Next(1, 255)}.{Random.Shared.Next(1, 255)}.{Random.Shared.Next(2, 255)}";
         banc._serveur = Serveur.Creer(banc.DossierServeur, $"http://{hote}:8888", $"http://{hote}:8889");
         await banc._serveur.StartAsync();

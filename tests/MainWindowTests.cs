@@ -232,8 +232,9 @@ public class MainWindowTests
 
         fenetre.CampoKamasBourse.Text = "30000";
         Cliquer(fenetre.BotonDeposerBanque);
-        await AttendreAsync(() => fenetre.TextoSoldeKamasWeb.Text == "80\u202F000 K");
-        Assert.Equal("Aldrion a 220\u202F000 kamas.", fenetre.PieKamasDisponibles.Text);
+        // Le solde WEB est rendu avant les personnages : attendre le pied, rendu en dernier.
+        await AttendreAsync(() => fenetre.PieKamasDisponibles.Text == "Aldrion a 220\u202F000 kamas.");
+        Assert.Equal("80\u202F000 K", fenetre.TextoSoldeKamasWeb.Text);
 
         fenetre.CampoKamasBourse.Text = "70000";
         Cliquer(fenetre.BotonRetirerBanque);
