@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Layout;
+using LorroNo.Launcher.Network;
 
 namespace LorroNo.Launcher.UI;
 
