@@ -12,7 +12,7 @@ public sealed partial class MainWindow : Window
         // because async void handlers can overlap.
         if (_profilEnMarche)
             return;
-        TeamAccount? active = CuentaBourseActiva();
+        TeamAccount? active = CuentaActiva();
         string ancien = CampoAncienMotDePasse.Text ?? "";
         string nouveau = CampoNouveauMotDePasse.Text ?? "";
         if (active == null || ancien.Length == 0 || nouveau.Length == 0)
@@ -47,7 +47,7 @@ public sealed partial class MainWindow : Window
     {
         if (_profilEnMarche)
             return;
-        TeamAccount? active = CuentaBourseActiva();
+        TeamAccount? active = CuentaActiva();
         // The nickname is trimmed before the empty check, so a name made only of spaces is never
         // sent.
         string pseudo = CampoNouveauPseudo.Text?.Trim() ?? "";
@@ -79,7 +79,7 @@ public sealed partial class MainWindow : Window
     {
         if (_marcheEnMarche)
             return;
-        TeamAccount? cuenta = CuentaBourseActiva();
+        TeamAccount? cuenta = CuentaActiva();
         (long ogrines, long taux) = OffreSaisie();
         // Both the amount and the rate must be positive. Unparsed input arrives here as zero or
         // less and is dropped.
@@ -228,7 +228,7 @@ public sealed partial class MainWindow : Window
     {
         if (_marcheEnMarche)
             return;
-        TeamAccount? cuenta = CuentaBourseActiva();
+        TeamAccount? cuenta = CuentaActiva();
         long ogrines = OgrinesSaisiesOrdre();
         if (cuenta == null || ogrines <= 0)
             return;

@@ -23,7 +23,7 @@ namespace LorroNo.Launcher.UI;
 /// <summary>Fenêtre principale du launcher.</summary>
 public sealed partial class MainWindow : Window
 {
-    private async Task AppliquerTextesSolteDex()
+    private async Task RefrescarBourseAsync()
     {
         // Préparer le bureau / La Bourse
         RotuloPersonajeBourse.Text = "PERSONNAGE";
@@ -42,7 +42,7 @@ public sealed partial class MainWindow : Window
 
         // ---- Préparer le bureau : liste des personnages + soldes du compte actif ----
         {
-            TeamAccount? cuentaActiva = CuentaBourseActiva();
+            TeamAccount? cuentaActiva = CuentaActiva();
             // Without an active account, every exchange action is disabled and stale lists are
             // cleared, so nothing from a previous account stays visible.
             if (cuentaActiva is null)
@@ -134,7 +134,7 @@ public sealed partial class MainWindow : Window
 
     }
 
-    private async Task PreparerSolteDexAsync()
+    private async Task PreparerComptesAsync()
     {
         // ---- Profil : libellés des actions ----
         TextoChangerPseudo.Text = "CHANGER LE PSEUDO";
@@ -165,7 +165,7 @@ public sealed partial class MainWindow : Window
                     detail, fr));
             }
             // Avatar + historique du compte actif.
-            TeamAccount? active = CuentaBourseActiva();
+            TeamAccount? active = CuentaActiva();
             if (active is not null)
             {
                 // Shows only the login when no nickname is set, otherwise "nickname (login)".

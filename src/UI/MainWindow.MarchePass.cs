@@ -22,7 +22,7 @@ public sealed partial class MainWindow : Window
         // listing stays open after the refresh.
         _annonceDetailSelectionnee = 0L;
 
-        var cuenta = CuentaBourseActiva();
+        var cuenta = CuentaActiva();
         if (cuenta == null)
         {
             ListeAnnoncesMarche.Children.Clear();
@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
 
     private async Task RefrescarPassCombatAsync()
     {
-        TeamAccount cuenta = CuentaBourseActiva();
+        TeamAccount cuenta = CuentaActiva();
         if (cuenta == null)
         {
             TextoPalierPassCombat.Text = "—";

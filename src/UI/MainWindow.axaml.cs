@@ -102,13 +102,11 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private Task RefrescarBourseAsync() => AppliquerTextesSolteDex();
-
     private async Task RefrescarComptesAsync()
     {
         // Le pseudo a pu changer : les comptes sont réécrits avant le rechargement.
-        LauncherPreferences.GuardarCuentas(_cuentas, CuentaBourseActiva()?.Login);
-        await PreparerSolteDexAsync();
+        LauncherPreferences.GuardarCuentas(_cuentas, CuentaActiva()?.Login);
+        await PreparerComptesAsync();
     }
 
     // ---- Au lancement : version du launcher et changelog ----
@@ -207,7 +205,7 @@ public sealed partial class MainWindow : Window
     // ---- Comptes du launcher ----
 
     /// <summary>Le compte choisi, sinon le premier.</summary>
-    private TeamAccount? CuentaBourseActiva()
+    private TeamAccount? CuentaActiva()
         => _cuentas.FirstOrDefault(c => c.Login == _cuentaActiva) ?? _cuentas.FirstOrDefault();
 
     private async void OnAjouterCuentaClick(object? sender, RoutedEventArgs e)
@@ -236,7 +234,7 @@ public sealed partial class MainWindow : Window
         // Un compte déjà présent est remplacé (nouveau jeton).
         _cuentas.RemoveAll(c => c.Login == login);
         _cuentas.Add(new TeamAccount { Login = login, Nickname = resultat.Pseudo, Token = resultat.Token });
-        LauncherPreferences.GuardarCuentas(_cuentas, CuentaBourseActiva()?.Login);
+        LauncherPreferences.GuardarCuentas(_cuentas, CuentaActiva()?.Login);
         CampoLoginCuenta.Text = "";
         CampoMotDePasseCuenta.Text = "";
         RenderCuentas();
@@ -254,7 +252,7 @@ public sealed partial class MainWindow : Window
     private void RenderCuentas()
     {
         ListaCuentas.ItemsSource = _cuentas.ToList();
-        ListaCuentas.SelectedItem = CuentaBourseActiva();
+        ListaCuentas.SelectedItem = CuentaActiva();
     }
 
     // ---- Aides communes ----
@@ -414,7 +412,7 @@ public sealed partial class MainWindow : Window
             : _ongletMarche == "vend_ogrines"
                 ? $"Tu vends {N(ogrines)} Ogrines contre {N(ogrines * taux)} kamas (Ogrines réservées)."
                 : $"Tu vends {N(ogrines * taux)} kamas de la banque WEB contre {N(ogrines)} Ogrines (kamas réservés).";
-        BotonCreerOffre.IsEnabled = !_marcheEnMarche && CuentaBourseActiva() != null;
+        BotonCreerOffre.IsEnabled = !_marcheEnMarche && CuentaActiva() != null;
     }
 
     private void RecalcularApercuOrdreMarche()
@@ -431,7 +429,7 @@ public sealed partial class MainWindow : Window
         }
         ApercuOrdreMarche.Text = voulu <= 0 ? "Indique un nombre d'Ogrines."
             : $"≈ {N(voulu - reste)} Ogrines pour {N(kamas)} kamas" + (reste > 0 ? $" ({N(reste)} sans offre en face)." : ".");
-        BotonOrdreMarche.IsEnabled = !_marcheEnMarche && CuentaBourseActiva() != null;
+        BotonOrdreMarche.IsEnabled = !_marcheEnMarche && CuentaActiva() != null;
     }
 
     // ---- Profil ----
@@ -448,7 +446,7 @@ public sealed partial class MainWindow : Window
 
     private async void OnChangerAvatarClick(object? sender, RoutedEventArgs e)
     {
-        if (_avatarEnMarche || CuentaBourseActiva() == null)
+        if (_avatarEnMarche || CuentaActiva() == null)
             return;
         IReadOnlyList<IStorageFile> fichiers = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
@@ -465,7 +463,7 @@ public sealed partial class MainWindow : Window
     /// <summary>L'image devient l'avatar du compte actif, puis le profil est rechargé.</summary>
     internal async Task EnvoyerAvatarAsync(Stream image)
     {
-        TeamAccount? active = CuentaBourseActiva();
+        TeamAccount? active = CuentaActiva();
         if (_avatarEnMarche || active == null)
             return;
         _avatarEnMarche = true;
@@ -518,7 +516,7 @@ public sealed partial class MainWindow : Window
     {
         if (_marchePersoEnMarche)
             return;
-        TeamAccount? cuenta = CuentaBourseActiva();
+        TeamAccount? cuenta = CuentaActiva();
         long annonce = _annonceDetailSelectionnee;
         if (cuenta == null || annonce == 0)
             return;
@@ -558,7 +556,7 @@ public sealed partial class MainWindow : Window
     {
         if (_passCombatEnMarche)
             return;
-        TeamAccount? cuenta = CuentaBourseActiva();
+        TeamAccount? cuenta = CuentaActiva();
         if (cuenta == null)
             return;
 
