@@ -89,17 +89,17 @@ internal static class ServeurChoisi
     private static void PreparerProfilSly()
     {
         string sly = LauncherPreferences.Path;
-        string sram = Path.Combine(
+        string principal = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "Talvavo", "lanzador.cfg");
 
         // Profil principal absent, ou profil de cette instance déjà présent :
         // on ne touche à rien.
-        if (File.Exists(sly) || !File.Exists(sram)) return;
+        if (File.Exists(sly) || !File.Exists(principal)) return;
 
         // Lines with no '=', or with '=' first, are dropped. Keys are compared in lower case, so
         // "TokenJeu=..." and "MonCompte=..." are both left out.
-        string[] herite = File.ReadAllLines(sram)
+        string[] herite = File.ReadAllLines(principal)
             .Where(l =>
             {
                 int egal = l.IndexOf('=');
