@@ -34,8 +34,8 @@ public sealed partial class MainWindow : Window
         TitreCreerOffre.Text = "Poser une offre";
         TitreCarnet.Text = "CARNET D'ORDRES";
         // Marché : libellés courts.
-        ((ContentControl)PestanaMarcheKamas).Content       = Etiqueta("Offres de kamas", 1.0, true);
-        ((ContentControl)PestanaMarcheOgrines).Content     = Etiqueta("Offres d'ogrines", 1.0, true);
+        PestanaMarcheKamas.Content = Etiqueta("Offres de kamas", 1.0, true);
+        PestanaMarcheOgrines.Content = Etiqueta("Offres d'ogrines", 1.0, true);
         // Marque l'onglet actif (jamais les deux en sombre).
         PestanaMarcheKamas.Classes.Set("on", _ongletMarche == "vend_kamas");
         PestanaMarcheOgrines.Classes.Set("on", _ongletMarche == "vend_ogrines");
@@ -63,16 +63,14 @@ public sealed partial class MainWindow : Window
             {
                 // Taux de la Bourse, puis carnet (Ogrines + kamas du compte),
                 // puis offres du compte, l'un après l'autre.
-                var bourseTask = Task.Run(() =>
+                var bourse = await Task.Run(() =>
                     LauncherService.ObtenirBourse());
-                var bourse = await bourseTask;
                 // Falls back to 2,000,000 kamas per Ogrine when the exchange returns no rate. The
                 // previews below use this rate, so it must be set before they are recalculated.
                 _tauxKamasParOgrine = bourse?.KamasParOgrine ?? 2_000_000L;
                 PieTauxBourse.Text = $"Convertit les kamas d'UN personnage en Ogrines pour tout le compte, au taux fixe de {_tauxKamasParOgrine:N0} kamas = 1 Ogrine.";
-                var carnetTask = Task.Run(() =>
+                var carnet = await Task.Run(() =>
                     LauncherService.ObtenirCarnet(cuentaActiva.Token));
-                var carnet = await carnetTask;
                 // The book and both balances are cached in fields because RenderCarnet and the
                 // preview recalculations at the end read them, not the local variables.
                 _carnetActuel = carnet;
@@ -82,9 +80,8 @@ public sealed partial class MainWindow : Window
                 TextoSoldeKamasWeb.Text = $"{_kamasWebActuelles.ToString("N0", Fr)} K";
                 TextoBarreKamas.Text = Court(_kamasWebActuelles);
                 TextoBarreOgrines.Text = Court(_ogrinesActuelles);
-                var marcheTask = Task.Run(() =>
+                var monMarche = await Task.Run(() =>
                     LauncherService.ObtenirContenuMarche(cuentaActiva.Token));
-                var monMarche = await marcheTask;
                 RenderMesOffres(monMarche);
 
                 var personnages = new List<PersonnageBourse>();

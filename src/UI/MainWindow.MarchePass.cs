@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
 
     private async Task RefrescarPassCombatAsync()
     {
-        TeamAccount cuenta = CuentaActiva();
+        TeamAccount? cuenta = CuentaActiva();
         if (cuenta == null)
         {
             TextoPalierPassCombat.Text = "—";
